@@ -26,20 +26,21 @@ namespace Rhino.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
     }
 
+    /// <summary>
+    /// Only the Z axis is made, as the normal of the plug-in's planes; nothing reads its parts.
+    /// </summary>
     public struct Vector3d
     {
+        private readonly double _x, _y, _z;
+
         public Vector3d(double x, double y, double z)
         {
-            X = x;
-            Y = y;
-            Z = z;
+            _x = x;
+            _y = y;
+            _z = z;
         }
 
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
-
-        public double X { get; }
-        public double Y { get; }
-        public double Z { get; }
     }
 
     public struct Plane
