@@ -10,6 +10,8 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// The host is given a shell-script xdg-open, so the tests run on Linux.
+[assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
 
 namespace SpiderTable.Tests
 {
