@@ -311,6 +311,10 @@ namespace SpiderTable
                     var cell = pending.Dequeue();
                     int colspan = Math.Min(Math.Max(1, cell.Colspan), _nCols - col);
                     int rowspan = Math.Max(1, cell.Rowspan);
+                    // The span stops before a slot that a rowspan from an earlier row covers.
+                    int freeCols = 1;
+                    while (freeCols < colspan && _grid[row, col + freeCols] == null) freeCols++;
+                    if (freeCols < colspan) cell.Colspan = colspan = freeCols;
 
                     // Place the main cell
                     _grid[row, col] = cell;
@@ -523,7 +527,7 @@ namespace SpiderTable
                                                        cell.Text, cell.Size, cell.Bold, 
                                                        cell.Alignment, cell.Justification, padding);
                         var guidText = DrawText(doc, cell.Text, new Point3d(textX, textY, origin.Z), 
-                                             cell.Size, cell.Font, cell.Bold, cell.Alignment, cell.Justification);
+                                             cell.Size > 0 ? cell.Size : 10, cell.Font ?? "Arial", cell.Bold, cell.Alignment, cell.Justification);
                         if (guidText != Guid.Empty) drawnGuids.Add(guidText);
                     }
 
@@ -587,7 +591,8 @@ namespace SpiderTable
                             int alignment, int justification)
         {
             var plane = new Plane(point, Vector3d.ZAxis);
-            var just = (TextJustification)(alignment | justification);
+            // Zero (unset) alignment or justification is centred, as CalcTextPos places it.
+            var just = (TextJustification)((alignment == 0 ? ALIGN_CENTER : alignment) | (justification == 0 ? JUST_MIDDLE : justification));
             
             var textEnt = new TextEntity
             {

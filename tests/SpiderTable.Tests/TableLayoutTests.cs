@@ -44,6 +44,10 @@ namespace SpiderTable.Tests
         [InlineData("{'header':{'0':{},'1':{},'2':{}},'content':[{'text':'r','rowspan':2},{'text':'s','colspan':2},{'text':'t'},{'text':'u'}]}",
             "Row 0: \"r\" cs=1 rs=2 | \"s\" cs=2 rs=1 | [SPAN]",
             "Row 1: [SPAN] | \"t\" cs=1 rs=1 | \"u\" cs=1 rs=1")]
+        // A colspan stops before a slot that a rowspan from the row above covers.
+        [InlineData("{'header':{'0':{},'1':{},'2':{}},'content':[{'text':'p'},{'text':'q'},{'text':'r','rowspan':2},{'text':'s'},{'text':'t','colspan':2}]}",
+            "Row 0: \"p\" cs=1 rs=1 | \"q\" cs=1 rs=1 | \"r\" cs=1 rs=2",
+            "Row 1: \"s\" cs=1 rs=1 | \"t\" cs=1 rs=1 | [SPAN]")]
         // Content also fills the header rows' free slots beside a header rowspan.
         [InlineData("{'properties':{'renderHeaders':true},'header':{'0':{'text':'a','rowspan':2},'1':{'text':'b'}},'content':[{'text':'c'},{'text':'d'}]}",
             "Row 0: \"a\" cs=1 rs=2 | \"b\" cs=1 rs=1",
@@ -78,8 +82,8 @@ namespace SpiderTable.Tests
         [InlineData(Table.ALIGN_CENTER, Table.JUST_MIDDLE, 10, 9)]
         public void AlignmentAndJustificationPlaceTheText(int alignment, int justification, double x, double y)
         {
-            // One cell 20 x 18: "ab" is 12 x 10, with padding 4.
-            var table = TableParser.ParseFromJson("{\"header\":{\"0\":{}},\"content\":[{\"text\":\"ab\"," +
+            // One cell 20 x 18: "ab" is 12 x 10, with padding 4; the unset size 0 counts as 10.
+            var table = TableParser.ParseFromJson("{\"header\":{\"0\":{}},\"content\":[{\"text\":\"ab\",\"size\":0," +
                 $"\"alignment\":{alignment},\"justification\":{justification}}}]}}");
             table.ComputeLayout();
             var doc = RhinoDoc.ActiveDoc;
@@ -92,6 +96,7 @@ namespace SpiderTable.Tests
                 .Single();
             Assert.Equal((x, y), (text.Plane.Origin.X, text.Plane.Origin.Y));
             Assert.Equal((TextJustification)(alignment | justification), text.Justification);
+            Assert.Equal(10, text.TextHeight);
         }
     }
 }
