@@ -1,6 +1,6 @@
 using System;
-using Newtonsoft.Json;
-using SpiderTable;
+using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
 
 namespace SpiderTable
 {
@@ -10,7 +10,7 @@ namespace SpiderTable
         /// Turns one JSON object into a Cell. A missing object becomes an empty 1x1 cell, and spans
         /// below 1 are raised to 1.
         /// </summary>
-        private static Cell ParseCell(Newtonsoft.Json.Linq.JObject cellObj)
+        private static Cell ParseCell(JObject cellObj)
         {
             if (cellObj == null) return new Cell(1, 1);
             int rowspan = cellObj.Value<int?>("rowspan") ?? 1;
@@ -40,38 +40,38 @@ namespace SpiderTable
         /// </summary>
         public static Table ParseFromJson(string json)
         {
-            var jobj = Newtonsoft.Json.Linq.JObject.Parse(json);
+            var jobj = JObject.Parse(json);
 
             var properties = new TableProperties();
             if (jobj["properties"] != null)
             {
-                var propsDict = jobj["properties"].ToObject<System.Collections.Generic.Dictionary<string, object>>();
+                var propsDict = jobj["properties"].ToObject<Dictionary<string, object>>();
                 if (propsDict.ContainsKey("padding"))
                 {
                     properties.Padding = Convert.ToDouble(propsDict["padding"]);
                 }
             }
 
-            var header = new System.Collections.Generic.Dictionary<string, Cell>();
+            var header = new Dictionary<string, Cell>();
             if (jobj["header"] != null)
             {
                 // Header values must all be objects, or the conversion throws.
-                var headerDict = jobj["header"].ToObject<System.Collections.Generic.Dictionary<string, Newtonsoft.Json.Linq.JObject>>();
+                var headerDict = jobj["header"].ToObject<Dictionary<string, JObject>>();
                 foreach (var kv in headerDict)
                 {
                     header[kv.Key] = ParseCell(kv.Value);
                 }
             }
 
-            var content = new System.Collections.Generic.List<Cell>();
+            var content = new List<Cell>();
             if (jobj["content"] != null)
             {
-                var contentArray = jobj["content"] as Newtonsoft.Json.Linq.JArray;
+                var contentArray = jobj["content"] as JArray;
                 if (contentArray != null)
                 {
                     foreach (var cellToken in contentArray)
                     {
-                        content.Add(ParseCell(cellToken as Newtonsoft.Json.Linq.JObject));
+                        content.Add(ParseCell(cellToken as JObject));
                     }
                 }
             }
@@ -86,7 +86,7 @@ namespace SpiderTable
         {
             try
             {
-                var jobj = Newtonsoft.Json.Linq.JObject.Parse(json);
+                var jobj = JObject.Parse(json);
                 if (jobj["properties"] != null)
                 {
                     var renderHeaders = jobj["properties"].Value<bool?>("renderHeaders");
