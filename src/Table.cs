@@ -184,11 +184,7 @@ namespace SpiderTable
             }
 
             // Get header cells in order (only those with key >= 0)
-            List<Cell> headerCells = Header
-                .Where(kv => int.TryParse(kv.Key, out int k) && k >= 0)
-                .OrderBy(kv => int.Parse(kv.Key))
-                .Select(kv => kv.Value)
-                .ToList();
+            List<Cell> headerCells = GetHeaderCellsInOrder();
             
             // Calculate header dimensions first
             _nCols = headerCells.Sum(cell => Math.Max(1, cell.Colspan));
