@@ -143,8 +143,8 @@ namespace SpiderTable
 
         private double MeasureTextHeightRhino(string text, double height, string font = "Arial", bool bold = false)
         {
-            var (_, height_bb) = MeasureTextBBoxRhino(text, height, font, bold);
-            return height_bb;
+            var (_, heightBB) = MeasureTextBBoxRhino(text, height, font, bold);
+            return heightBB;
         }
 
         private double MeasureTextWidth(Cell cell, double padding)
@@ -615,13 +615,6 @@ namespace SpiderTable
                                                string text, double size, bool bold, 
                                                int alignment, int justification, double padding)
         {
-            // Approximate text size
-            double wRatio = bold ? 0.65 : 0.6;
-            // This estimate is computed but not used. Position depends only on the alignment and
-            // justification values and the padding.
-            double approxTextWidth = text.Length * wRatio * size;
-            double approxTextHeight = size;
-
             double botY = cellTopY - cellH;
 
             // Calculate X position based on horizontal alignment
