@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 using Rhino;
@@ -146,15 +148,15 @@ namespace SpiderTable
                             var originStr = obj.Attributes.GetUserString("SpiderTable_Origin");
                             if (!string.IsNullOrEmpty(originStr))
                             {
-                                var inv = System.Globalization.CultureInfo.InvariantCulture;
+                                var inv = CultureInfo.InvariantCulture;
                                 // The origin is stored as "x,y,z" in invariant culture, for
                                 // example "10.5,0,-2". Any other shape leaves originPayload as
                                 // "null".
                                 var parts = originStr.Split(',');
                                 if (parts.Length == 3 &&
-                                    double.TryParse(parts[0], System.Globalization.NumberStyles.Float, inv, out double ox) &&
-                                    double.TryParse(parts[1], System.Globalization.NumberStyles.Float, inv, out double oy) &&
-                                    double.TryParse(parts[2], System.Globalization.NumberStyles.Float, inv, out double oz))
+                                    double.TryParse(parts[0], NumberStyles.Float, inv, out double ox) &&
+                                    double.TryParse(parts[1], NumberStyles.Float, inv, out double oy) &&
+                                    double.TryParse(parts[2], NumberStyles.Float, inv, out double oz))
                                 {
                                     // Writing the numbers with the invariant culture keeps '.' as
                                     // the decimal mark, so the result stays valid JSON, for
@@ -180,8 +182,8 @@ namespace SpiderTable
                 // the page to open in edit mode.
                 var targetUrl = server.Url + "/" + server.VersionParam + "#edit";
                 RhinoApp.WriteLine("Opening table editor for group: {0}", selectedGroupName);
-                var psi = new System.Diagnostics.ProcessStartInfo { FileName = targetUrl, UseShellExecute = true };
-                System.Diagnostics.Process.Start(psi);
+                var psi = new ProcessStartInfo { FileName = targetUrl, UseShellExecute = true };
+                Process.Start(psi);
                 return Result.Success;
             }
             catch (Exception ex)
